@@ -1480,8 +1480,8 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
         {
             try
             {
-                // Axes are numbered from 1 in reply order. For example, "120,340" gives axis 1 =
-                // 120 and axis 2 = 340.
+                // When idx is given, the position read is that axis's. Otherwise axes are numbered
+                // from 1 in reply order. For example, "120,340" gives axis 1 = 120 and axis 2 = 340.
                 string[] positions = info.Split(',');
                 int length = positions.Length;
                 List<MotorPosition> motors = new List<MotorPosition>();
@@ -1491,7 +1491,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
                     {
                         MotorPosition motor = new MotorPosition()
                         {
-                            Axis = (short)(i + 1),
+                            Axis = (short)(idx > 0 ? idx : i + 1),
                             Position = Convert.ToInt32(positions[i], CultureInfo.InvariantCulture),
                         };
                         motors.Add(motor);
