@@ -68,7 +68,7 @@ namespace TunerSimulator
                 {
                     _client = _listener.AcceptTcpClient();
                 }
-                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
                 {
                     return;
                 }
