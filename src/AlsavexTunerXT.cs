@@ -1078,24 +1078,23 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
                 switch (fileType)
                 {
                     case DataFileType.TunFile:
-                        // The text after the last "." is searched for inside this literal list.
-                        // "tun", "TUN" and "Tun" therefore match, and so does any other substring
-                        // of the list. A name without a dot is searched as a whole.
-                        if (".tun|.TUN | .Tun".IndexOf(tempName.Substring(tempName.LastIndexOf(".") + 1)) > -1)
+                        // The extension must be one of the spellings in this literal list:
+                        // ".tun", ".TUN" or ".Tun". A name without an extension matches none.
+                        if (".tun|.TUN | .Tun".Split('|').Any(ext => ext.Trim() == Path.GetExtension(tempName)))
                         {
                             resultList.Add(tempName);
                         }
                         break;
                     case DataFileType.S2PFile:
-                        // This uses the same substring test as for .tun, covering the four case
+                        // This uses the same test as for .tun, covering the four case
                         // spellings listed.
-                        if (".S2P|.S2p|.s2p|.s2P".IndexOf(tempName.Substring(tempName.LastIndexOf(".") + 1)) > -1)
+                        if (".S2P|.S2p|.s2p|.s2P".Split('|').Any(ext => ext.Trim() == Path.GetExtension(tempName)))
                         {
                             resultList.Add(tempName);
                         }
                         break;
                     case DataFileType.S1PFile:
-                        if (".S1P|.S1p|.s1p|.s1P".IndexOf(tempName.Substring(tempName.LastIndexOf(".") + 1)) > -1)
+                        if (".S1P|.S1p|.s1p|.s1P".Split('|').Any(ext => ext.Trim() == Path.GetExtension(tempName)))
                         {
                             resultList.Add(tempName);
                         }
@@ -1137,6 +1136,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             _mbSession.FormattedIO.PrintfAndFlush(calibrated);
             _mbSession.FormattedIO.ReadBufferSize = 256;
             string info = _mbSession.FormattedIO.ReadUntilMatch('\n');
+            QueryError();
             // A non-numeric reply raises FormatException here, before any range check.
             int status = Convert.ToInt32(info, CultureInfo.InvariantCulture);
             // The result is collapsed to 0 when inside the calibrated range and 1 for any positive
