@@ -280,9 +280,9 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             {
                 // Math.Atan2 returns the phase in the range -180..180 degrees, so a value of 0-1j
                 // is sent as -90 and not as 270.
-                double vswrSParam = Math.Sqrt(Math.Pow(compSParam.Real, 2.0f) + Math.Pow(compSParam.Imaginary, 2.0f));
+                double magnitudeSParam = Math.Sqrt(Math.Pow(compSParam.Real, 2.0f) + Math.Pow(compSParam.Imaginary, 2.0f));
                 double phaseSParam = Math.Atan2(compSParam.Imaginary, compSParam.Real) / Math.PI * 180.0;
-                configFixture += " " + vswrSParam.ToString(CultureInfo.InvariantCulture) + " " + phaseSParam.ToString(CultureInfo.InvariantCulture);
+                configFixture += " " + magnitudeSParam.ToString(CultureInfo.InvariantCulture) + " " + phaseSParam.ToString(CultureInfo.InvariantCulture);
             }
             configFixture += "\n";
             // The whole command, holding all value pairs, goes out in a single write and ends with
@@ -325,9 +325,9 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             // phase" pair per S-parameter, in array order.
             foreach (Complex compSParam in sParameters)
             {
-                double vswrSParam = Math.Sqrt(Math.Pow(compSParam.Real, 2.0f) + Math.Pow(compSParam.Imaginary, 2.0f));
+                double magnitudeSParam = Math.Sqrt(Math.Pow(compSParam.Real, 2.0f) + Math.Pow(compSParam.Imaginary, 2.0f));
                 double phaseSParam = Math.Atan2(compSParam.Imaginary, compSParam.Real) / Math.PI * 180.0;
-                backportWithPara += " " + vswrSParam.ToString(CultureInfo.InvariantCulture) + " " + phaseSParam.ToString(CultureInfo.InvariantCulture);
+                backportWithPara += " " + magnitudeSParam.ToString(CultureInfo.InvariantCulture) + " " + phaseSParam.ToString(CultureInfo.InvariantCulture);
             }
             backportWithPara += "\n";
             _mbSession.FormattedIO.PrintfAndFlush(backportWithPara);
@@ -362,12 +362,12 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             VerifySession();
             // The single termination reflection coefficient is converted to magnitude and degrees.
             // For example, 0.5+0.5j gives a magnitude of about 0.7071 and a phase of 45.
-            double vswrSParam = Math.Sqrt(Math.Pow(sParameters.Real, 2.0f) + Math.Pow(sParameters.Imaginary, 2.0f));
+            double magnitudeSParam = Math.Sqrt(Math.Pow(sParameters.Real, 2.0f) + Math.Pow(sParameters.Imaginary, 2.0f));
             double phaseSParam = Math.Atan2(sParameters.Imaginary, sParameters.Real) / Math.PI * 180.0;
             string termWitPara = _termination +
                 " " +
                 idx.ToString(CultureInfo.InvariantCulture) +
-                " " + vswrSParam.ToString(CultureInfo.InvariantCulture) +
+                " " + magnitudeSParam.ToString(CultureInfo.InvariantCulture) +
                 " " + phaseSParam.ToString(CultureInfo.InvariantCulture) +
                 "\n";
             _mbSession.FormattedIO.PrintfAndFlush(termWitPara);
@@ -489,11 +489,11 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             VerifySession();
             // The complex target is turned into magnitude and degrees for TUNE. For example,
             // 0.3+0.4j is sent as "TUNE 0.5 53.13...".
-            double vswr = Math.Sqrt(Math.Pow(reflectionCoefficient.Real, 2.0f) + Math.Pow(reflectionCoefficient.Imaginary, 2.0f));
+            double magnitude = Math.Sqrt(Math.Pow(reflectionCoefficient.Real, 2.0f) + Math.Pow(reflectionCoefficient.Imaginary, 2.0f));
             double phase = Math.Atan2(reflectionCoefficient.Imaginary, reflectionCoefficient.Real) / Math.PI * 180.0;
             string tuneMagGam = _tuneMag +
                 " " +
-                vswr.ToString(CultureInfo.InvariantCulture) +
+                magnitude.ToString(CultureInfo.InvariantCulture) +
                 " " +
                 phase.ToString(CultureInfo.InvariantCulture) +
                 "\n";
@@ -1392,7 +1392,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
 
                     for (int i = 0; i < cnt; i++)
                     {
-                        double vswr= Convert.ToDouble(values[i * 4 + 1], CultureInfo.InvariantCulture);
+                        double magnitude = Convert.ToDouble(values[i * 4 + 1], CultureInfo.InvariantCulture);
                         double radianPhase = Convert.ToDouble(values[i * 4 + 2], CultureInfo.InvariantCulture) / 180 * Math.PI;
                         double loss;
                         // The tuner reports "nan" when no loss is known. This is stored as 0, so
@@ -1410,8 +1410,8 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
                         // with a tiny real residue from cos(π/2).
                         Complex gamma = new Complex()
                         {
-                            Real = vswr * Math.Cos(radianPhase),
-                            Imaginary = vswr * Math.Sin(radianPhase)
+                            Real = magnitude * Math.Cos(radianPhase),
+                            Imaginary = magnitude * Math.Sin(radianPhase)
                         };
 
                         gammaList.Add(gamma);
@@ -1555,25 +1555,25 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
                     // Runs of whitespace become commas so that the record can be split like the
                     // comma-separated replies.
                     string temp = rs.Replace(sParamsStrs[i], ",");
-                    string[] sVswrPhase = temp.Split(',');
+                    string[] sMagnitudePhase = temp.Split(',');
                     // Two leading items and one trailing item of each record are dropped. This
                     // leaves eight values: magnitude and phase for S11, S12, S21 and S22, in that
                     // order.
-                    sVswrPhase = sVswrPhase.Skip(2).Take(sVswrPhase.Length - 3).ToArray();
-                    double s11Vswr = Convert.ToDouble(sVswrPhase[0], CultureInfo.InvariantCulture);
-                    double s11Phase = Convert.ToDouble(sVswrPhase[1], CultureInfo.InvariantCulture) * Math.PI / 180.0f;
-                    double s12Vswr = Convert.ToDouble(sVswrPhase[2], CultureInfo.InvariantCulture);
-                    double s12Phase = Convert.ToDouble(sVswrPhase[3], CultureInfo.InvariantCulture) * Math.PI / 180.0f;
-                    double s21Vswr = Convert.ToDouble(sVswrPhase[4], CultureInfo.InvariantCulture);
-                    double s21Phase = Convert.ToDouble(sVswrPhase[5], CultureInfo.InvariantCulture) * Math.PI / 180.0f;
-                    double s22Vswr = Convert.ToDouble(sVswrPhase[6], CultureInfo.InvariantCulture);
-                    double s22Phase = Convert.ToDouble(sVswrPhase[7], CultureInfo.InvariantCulture) * Math.PI / 180.0f;
+                    sMagnitudePhase = sMagnitudePhase.Skip(2).Take(sMagnitudePhase.Length - 3).ToArray();
+                    double s11Magnitude = Convert.ToDouble(sMagnitudePhase[0], CultureInfo.InvariantCulture);
+                    double s11Phase = Convert.ToDouble(sMagnitudePhase[1], CultureInfo.InvariantCulture) * Math.PI / 180.0f;
+                    double s12Magnitude = Convert.ToDouble(sMagnitudePhase[2], CultureInfo.InvariantCulture);
+                    double s12Phase = Convert.ToDouble(sMagnitudePhase[3], CultureInfo.InvariantCulture) * Math.PI / 180.0f;
+                    double s21Magnitude = Convert.ToDouble(sMagnitudePhase[4], CultureInfo.InvariantCulture);
+                    double s21Phase = Convert.ToDouble(sMagnitudePhase[5], CultureInfo.InvariantCulture) * Math.PI / 180.0f;
+                    double s22Magnitude = Convert.ToDouble(sMagnitudePhase[6], CultureInfo.InvariantCulture);
+                    double s22Phase = Convert.ToDouble(sMagnitudePhase[7], CultureInfo.InvariantCulture) * Math.PI / 180.0f;
                     sParams[i] = new SParameters()
                     {
-                        S11 = new Complex { Real = s11Vswr * Math.Cos(s11Phase), Imaginary = s11Vswr * Math.Sin(s11Phase) },
-                        S12 = new Complex { Real = s12Vswr * Math.Cos(s12Phase), Imaginary = s12Vswr * Math.Sin(s12Phase) },
-                        S21 = new Complex { Real = s21Vswr * Math.Cos(s21Phase), Imaginary = s21Vswr * Math.Sin(s21Phase) },
-                        S22 = new Complex { Real = s22Vswr * Math.Cos(s22Phase), Imaginary = s22Vswr * Math.Sin(s22Phase) },
+                        S11 = new Complex { Real = s11Magnitude * Math.Cos(s11Phase), Imaginary = s11Magnitude * Math.Sin(s11Phase) },
+                        S12 = new Complex { Real = s12Magnitude * Math.Cos(s12Phase), Imaginary = s12Magnitude * Math.Sin(s12Phase) },
+                        S21 = new Complex { Real = s21Magnitude * Math.Cos(s21Phase), Imaginary = s21Magnitude * Math.Sin(s21Phase) },
+                        S22 = new Complex { Real = s22Magnitude * Math.Cos(s22Phase), Imaginary = s22Magnitude * Math.Sin(s22Phase) },
                     };
                 }
                 return sParams;
@@ -1596,26 +1596,26 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             {
                 string[] sParamsStrs = info.Split(',');
                 int length = sParamsStrs.Length;
-                // Values include frequency and vswr plus phase group.
+                // Values include frequency and magnitude plus phase group.
                 int cnt = length / 9;
                 SParameters[] sParams = new SParameters[cnt];
                 for (int i = 0; i < cnt; i++)
                 {
                     // Frequency(sParamsStrs[i * 9]) and reference plane values are ignored.
-                    double s11Vswr = Convert.ToDouble(sParamsStrs[9 * i + 1], CultureInfo.InvariantCulture);
+                    double s11Magnitude = Convert.ToDouble(sParamsStrs[9 * i + 1], CultureInfo.InvariantCulture);
                     double s11Phase = Convert.ToDouble(sParamsStrs[9 * i + 2], CultureInfo.InvariantCulture) * Math.PI / 180.0f;
-                    double s12Vswr = Convert.ToDouble(sParamsStrs[9 * i + 3], CultureInfo.InvariantCulture);
+                    double s12Magnitude = Convert.ToDouble(sParamsStrs[9 * i + 3], CultureInfo.InvariantCulture);
                     double s12Phase = Convert.ToDouble(sParamsStrs[9 * i + 4], CultureInfo.InvariantCulture) * Math.PI / 180.0f;
-                    double s21Vswr = Convert.ToDouble(sParamsStrs[9 * i + 5], CultureInfo.InvariantCulture);
+                    double s21Magnitude = Convert.ToDouble(sParamsStrs[9 * i + 5], CultureInfo.InvariantCulture);
                     double s21Phase = Convert.ToDouble(sParamsStrs[9 * i + 6], CultureInfo.InvariantCulture) * Math.PI / 180.0f;
-                    double s22Vswr = Convert.ToDouble(sParamsStrs[9 * i + 7], CultureInfo.InvariantCulture);
+                    double s22Magnitude = Convert.ToDouble(sParamsStrs[9 * i + 7], CultureInfo.InvariantCulture);
                     double s22Phase = Convert.ToDouble(sParamsStrs[9 * i + 8], CultureInfo.InvariantCulture) * Math.PI / 180.0f;
                     sParams[i] = new SParameters()
                     {
-                        S11 = new Complex { Real = s11Vswr * Math.Cos(s11Phase), Imaginary = s11Vswr * Math.Sin(s11Phase) },
-                        S12 = new Complex { Real = s12Vswr * Math.Cos(s12Phase), Imaginary = s12Vswr * Math.Sin(s12Phase) },
-                        S21 = new Complex { Real = s21Vswr * Math.Cos(s21Phase), Imaginary = s21Vswr * Math.Sin(s21Phase) },
-                        S22 = new Complex { Real = s22Vswr * Math.Cos(s22Phase), Imaginary = s22Vswr * Math.Sin(s22Phase) },
+                        S11 = new Complex { Real = s11Magnitude * Math.Cos(s11Phase), Imaginary = s11Magnitude * Math.Sin(s11Phase) },
+                        S12 = new Complex { Real = s12Magnitude * Math.Cos(s12Phase), Imaginary = s12Magnitude * Math.Sin(s12Phase) },
+                        S21 = new Complex { Real = s21Magnitude * Math.Cos(s21Phase), Imaginary = s21Magnitude * Math.Sin(s21Phase) },
+                        S22 = new Complex { Real = s22Magnitude * Math.Cos(s22Phase), Imaginary = s22Magnitude * Math.Sin(s22Phase) },
                     };
                 }
                 return sParams;
@@ -1644,9 +1644,9 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
                 for (int i = 0; i < cnt; i++)
                 {
                     // Frequency(sParamsStrs[i * 3]) is ignored.
-                    double vswr = Convert.ToDouble(sParamsStrs[3 * i + 1], CultureInfo.InvariantCulture);
+                    double magnitude = Convert.ToDouble(sParamsStrs[3 * i + 1], CultureInfo.InvariantCulture);
                     double phase = Convert.ToDouble(sParamsStrs[3 * i + 2], CultureInfo.InvariantCulture) * Math.PI / 180.0f;
-                    sParams[i] = new Complex { Real = vswr * Math.Cos(phase), Imaginary = vswr * Math.Sin(phase) };
+                    sParams[i] = new Complex { Real = magnitude * Math.Cos(phase), Imaginary = magnitude * Math.Sin(phase) };
                 }
                 return sParams;
             }
