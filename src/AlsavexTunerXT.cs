@@ -364,13 +364,13 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             // For example, 0.5+0.5j gives a magnitude of about 0.7071 and a phase of 45.
             double magnitudeSParam = Math.Sqrt(Math.Pow(sParameters.Real, 2.0f) + Math.Pow(sParameters.Imaginary, 2.0f));
             double phaseSParam = Math.Atan2(sParameters.Imaginary, sParameters.Real) / Math.PI * 180.0;
-            string termWitPara = _termination +
+            string termWithPara = _termination +
                 " " +
                 idx.ToString(CultureInfo.InvariantCulture) +
                 " " + magnitudeSParam.ToString(CultureInfo.InvariantCulture) +
                 " " + phaseSParam.ToString(CultureInfo.InvariantCulture) +
                 "\n";
-            _mbSession.FormattedIO.PrintfAndFlush(termWitPara);
+            _mbSession.FormattedIO.PrintfAndFlush(termWithPara);
             WaitForOperationComplete();
             QueryError();
         }
@@ -1293,28 +1293,28 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
                 }
                 else if (_mbSession.HardwareInterfaceType == Ivi.Visa.HardwareInterfaceType.Serial)
                 {
-                    SerialSession serialSesion = (SerialSession)_mbSession;
+                    SerialSession serialSession = (SerialSession)_mbSession;
                     //Configure the serial communication
-                    serialSesion.BaudRate = 9600;
-                    serialSesion.DataBits = 8;
-                    serialSesion.Parity = Ivi.Visa.SerialParity.None;
-                    serialSesion.StopBits = Ivi.Visa.SerialStopBitsMode.One;
-                    serialSesion.FlowControl = Ivi.Visa.SerialFlowControlModes.None;
+                    serialSession.BaudRate = 9600;
+                    serialSession.DataBits = 8;
+                    serialSession.Parity = Ivi.Visa.SerialParity.None;
+                    serialSession.StopBits = Ivi.Visa.SerialStopBitsMode.One;
+                    serialSession.FlowControl = Ivi.Visa.SerialFlowControlModes.None;
                     // Character 10 is line feed, the same "\n" that every command is terminated
                     // with and that ReadUntilMatch waits for.
-                    serialSesion.TerminationCharacter = 10;
+                    serialSession.TerminationCharacter = 10;
 
                     // Configure communication timeout
-                    serialSesion.TimeoutMilliseconds = _timeOutForLoop;
+                    serialSession.TimeoutMilliseconds = _timeOutForLoop;
 
                     //deal with read and write termination 
-                    serialSesion.WriteTermination = Ivi.Visa.SerialTerminationMethod.TerminationCharacter;
-                    serialSesion.ReadTermination = Ivi.Visa.SerialTerminationMethod.TerminationCharacter;
+                    serialSession.WriteTermination = Ivi.Visa.SerialTerminationMethod.TerminationCharacter;
+                    serialSession.ReadTermination = Ivi.Visa.SerialTerminationMethod.TerminationCharacter;
                     // Stale bytes from an earlier session are discarded before the first command,
                     // so the ID query reads only its own reply.
-                    serialSesion.FormattedIO.DiscardBuffers();
-                    serialSesion.FormattedIO.ReadBufferSize = 4096;
-                    serialSesion.FormattedIO.WriteBufferSize = 4096;
+                    serialSession.FormattedIO.DiscardBuffers();
+                    serialSession.FormattedIO.ReadBufferSize = 4096;
+                    serialSession.FormattedIO.WriteBufferSize = 4096;
 
                 }
             }
