@@ -548,8 +548,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             _mbSession.FormattedIO.PrintfAndFlush(idnQuery);
             // This read happens in the constructor before any error check, so a reply without a
             // newline ends in a VISA timeout and not in a tuner error.
-            string id = _mbSession.FormattedIO.ReadUntilMatch('\n');
-            return id;
+            return _mbSession.FormattedIO.ReadUntilMatch('\n');
         }
 
         /// <summary>
@@ -1422,8 +1421,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             catch (Exception ex)
             when (ex is IndexOutOfRangeException || ex is FormatException)
             {
-                ArgumentException aex = new ArgumentException("Unable to parse gammas from the command return value.", ex);
-                throw aex;
+                throw new ArgumentException("Unable to parse gammas from the command return value.", ex);
             }
 
         }
@@ -1468,8 +1466,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             catch (Exception ex)
             when (ex is IndexOutOfRangeException || ex is FormatException)
             {
-                ArgumentException aex = new ArgumentException("Unable to parse PhaseVswrList from the command return value.", ex);
-                throw aex;
+                throw new ArgumentException("Unable to parse PhaseVswrList from the command return value.", ex);
             }
         }
 
@@ -1502,8 +1499,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             catch (Exception ex)
             when (ex is IndexOutOfRangeException || ex is FormatException)
             {
-                ArgumentException aex = new ArgumentException("Unable to parse Positions from the command return value.", ex);
-                throw aex;
+                throw new ArgumentException("Unable to parse Positions from the command return value.", ex);
             }
         }
 
@@ -1531,8 +1527,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             catch (Exception ex)
             when (ex is IndexOutOfRangeException || ex is FormatException)
             {
-                ArgumentException aex = new ArgumentException("Unable to parse frequencies from the command return value.", ex);
-                throw aex;
+                throw new ArgumentException("Unable to parse frequencies from the command return value.", ex);
             }
         }
 
@@ -1581,8 +1576,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             catch (Exception ex)
             when (ex is IndexOutOfRangeException || ex is FormatException)
             {
-                ArgumentException aex = new ArgumentException("Unable to parse S-parameters from the command return value.", ex);
-                throw aex;
+                throw new ArgumentException("Unable to parse S-parameters from the command return value.", ex);
             }
         }
 
@@ -1623,8 +1617,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             catch (Exception ex)
             when (ex is IndexOutOfRangeException || ex is FormatException)
             {
-                ArgumentException aex = new ArgumentException("Unable to parse Fixture or Backport S-parameters from the command return value.", ex);
-                throw aex;
+                throw new ArgumentException("Unable to parse Fixture or Backport S-parameters from the command return value.", ex);
             }
         }
 
@@ -1653,8 +1646,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             catch (Exception ex)
             when (ex is IndexOutOfRangeException || ex is FormatException)
             {
-                ArgumentException aex = new ArgumentException("Unable to parse Termination S-parameters from the command return value.", ex);
-                throw aex;
+                throw new ArgumentException("Unable to parse Termination S-parameters from the command return value.", ex);
             }
         }
 
@@ -1692,8 +1684,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
             catch (Exception ex)
             when (ex is IndexOutOfRangeException || ex is FormatException)
             {
-                ArgumentException aex = new ArgumentException("Unable to parse calibration information from the command return value.", ex);
-                throw aex;
+                throw new ArgumentException("Unable to parse calibration information from the command return value.", ex);
             }
         }
 
