@@ -19,7 +19,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.TalviVo
     {
         /// <summary>
         /// These negative codes are only embedded in exception messages. They are not returned or
-        /// compared anywhere in the code shown.
+        /// compared anywhere in this driver.
         /// </summary>
         private const int _idQueryError = -1074003951;
         private const int _parameterError = -1074003981;
